@@ -41,6 +41,7 @@ class Gallery : Form
     string root = "", notice = "Выберите папку с фотографиями или подключите iPhone.", error = "";
     List<Photo> all = new List<Photo>(), view = new List<Photo>();
     Dictionary<string, Bitmap> cache = new Dictionary<string, Bitmap>();
+    Queue<string> order = new Queue<string>();
     HashSet<string> loading = new HashSet<string>();
     Color bg, card, ink, sub, accent, nav = Color.FromArgb(29, 32, 56);
     /// <summary>
@@ -476,15 +477,14 @@ class Gallery : Form
         Bitmap b = await Task.Run(() => Thumb(path));
         loading.Remove(path);
         if (IsDisposed) { if (b != null) b.Dispose(); return; }
-        // At 240 entries, one existing entry, the first key enumerated, is disposed and removed
-        // before the new one is added.
+        // At 240 entries, the oldest entry is disposed and removed before the new one is added.
         if (cache.Count >= 240)
         {
-            string first = cache.Keys.First();
+            string first = order.Dequeue();
             if (cache[first] != null) cache[first].Dispose();
             cache.Remove(first);
         }
-        cache[path] = b;
+        cache[path] = b; order.Enqueue(path);
         area.Invalidate();
     }
 
@@ -641,7 +641,7 @@ class Gallery : Form
             // Cached bitmaps are disposed before the cache is cleared, since the new library
             // reuses none of them.
             foreach (Bitmap b in cache.Values) if (b != null) b.Dispose();
-            cache.Clear(); year.Items.Clear(); year.Items.Add("Все годы");
+            cache.Clear(); order.Clear(); year.Items.Clear(); year.Items.Add("Все годы");
             foreach (int y in all.Select(p => p.date.Year).Distinct().OrderByDescending(x => x)) year.Items.Add(y.ToString());
             year.SelectedIndex = 0;
             try { Directory.CreateDirectory(Path.GetDirectoryName(pref)); File.WriteAllText(pref, root); } catch { }

@@ -89,12 +89,12 @@ internal class PhoneCopy {
   dynamic items=folder.Items();int count=items.Count;if(count==0&&(depth==0||depth==1&&Path.GetFileName(dir).ToUpperInvariant()=="DCIM"))throw new IOException("Нет доступа к памяти iPhone");
   for(int i=0;i<count;i++){
    Check();dynamic item=items.Item(i);if(item==null)throw new IOException("Потеряна связь");
-   if(item.IsFolder){string n=Safe((string)item.Name);Say("Папка "+n);Walk(item.GetFolder,Path.Combine(dir,n),depth+1);}
+   if(item.IsFolder){string n;try{n=Safe((string)item.Name);}catch(IOException){failed++;throw;}Say("Папка "+n);Walk(item.GetFolder,Path.Combine(dir,n),depth+1);}
    else{
    if(scan){total++;continue;}
    // Per-file errors go to errors.log in root and the walk continues; the third failure in an
    // attempt aborts it.
-   try{Fetch(item,dir);}catch(Exception ex){failed++;string msg=dir+" / "+item.Name+" — "+ex.Message;Say(msg);File.AppendAllText(Path.Combine(root,"errors.log"),DateTime.Now+" "+msg+Environment.NewLine);
+   try{Fetch(item,dir);}catch(Exception ex){failed++;string msg=dir+" / "+item.Name+" — "+ex.Message;Say(msg);Directory.CreateDirectory(root);File.AppendAllText(Path.Combine(root,"errors.log"),DateTime.Now+" "+msg+Environment.NewLine);
     if(failed>=3)throw new IOException("Несколько ошибок. Проверьте подключение и свободное место.");}
    }
    // Runs a full garbage collection after indexes 199, 399 and so on.

@@ -133,6 +133,10 @@ public class Tests
             Assert.True(b.Width <= 320 && b.Height <= 220 && Math.Max(b.Width, b.Height) >= 219);
             Assert.Equal(800 / 600.0, b.Width / (double)b.Height, 1);
         }
+        // Past 240 tiles the oldest is dropped, not the one loaded just before.
+        var g = (Form)Activator.CreateInstance(gallery, true); var cache = (IDictionary)Get(g, "cache");
+        for (int i = 0; i < 242; i++) { Call(g, "LoadTile", "t" + i); while (((System.Collections.Generic.ICollection<string>)Get(g, "loading")).Count > 0) Application.DoEvents(); }
+        Assert.Equal(new[] { false, false, true, true }, new[] { "t0", "t1", "t240", "t241" }.Select(cache.Contains));
     }
 
     [Fact]
@@ -224,6 +228,12 @@ public class Tests
         foreach (var n in new[] { "A.JPG", "B.JPG", "C.JPG", "D.JPG" }) { Put(dcim, n, "new"); Put(root, "DCIM/" + n, "older"); }
         Assert.StartsWith("Несколько ошибок", Assert.Throws<IOException>(() => Copy(pc, root)).Message);
         Assert.Equal(3, File.ReadAllLines(Path.Combine(root, "errors.log")).Count(l => l.Contains("Другой размер")));
+
+        // A failure before any folder exists is still logged in the new destination.
+        var fresh = Path.Combine(Dir(), "iPhone-Photos"); var pc2 = Dir(); var dcim2 = Phone(pc2, "Apple iPhone");
+        Put(dcim2, "A.JPG", ""); Put(dcim2, "B.JPG", "b");
+        Assert.Equal(new[] { 2, 1, 0, 1 }, Copy(pc2, fresh));
+        Assert.Contains("Не удалось определить размер A.JPG", File.ReadAllText(Path.Combine(fresh, "errors.log")));
 
         var item = new FolderItem(Put(pc, "E.JPG", "e"), false);
         Call(phone, "Fetch", item, root);
