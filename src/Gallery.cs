@@ -129,7 +129,7 @@ class Gallery : Form
     /// handle and releases the COM object on every path. Any failure returns null, and callers
     /// treat null as "no thumbnail".
     /// </summary>
-    static System.Drawing.Bitmap Thumb(string path)
+    static Bitmap Thumb(string path)
     {
         Factory f = null; IntPtr h = IntPtr.Zero;
         try
@@ -265,7 +265,7 @@ class Gallery : Form
     void RefreshEdition()
     {
         bool on = Gate.Active();
-        ((Button)side.Controls["lic"]).Text = on ? "Лицензия PRO" : "Активировать PRO";
+        side.Controls["lic"].Text = on ? "Лицензия PRO" : "Активировать PRO";
         Text = "PhotoManager PRO  •  " + (on ? "Полная версия" : "Демо");
     }
 

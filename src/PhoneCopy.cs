@@ -130,7 +130,7 @@ internal class PhoneCopy {
     // Each attempt resets counters, saved and the stopwatch and creates a new Shell.Application
     // object.
     try{Check();saved.Clear();scan=true;failed=skipped=copied=total=0;watch.Reset();message="Поиск устройства…";shell=Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
-     object it=test?shell.NameSpace(source):(object)Phone();
+     object it=test?shell.NameSpace(source):Phone();
      Walk(it,root,0);if(total==0)throw new IOException("Файлов не видно. Разблокируйте iPhone.");
      scan=false;watch.Start();Walk(it,root,0);watch.Stop();
      // Every counted file must end as copied, skipped or failed; otherwise the listing changed
