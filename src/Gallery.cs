@@ -338,7 +338,7 @@ class Gallery : Form
             using (Font t = F(19, true)) g.DrawString("PhotoManager", t, Brushes.White, 57, 30);
             using (Font l = F(12, true)) { g.DrawString("МЕДИАТЕКА", l, Brushes.LightSteelBlue, 21, 102); g.DrawString("ИНСТРУМЕНТЫ", l, Brushes.LightSteelBlue, 21, 384); }
         };
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < tabs.Length; i++)
         {
             // x copies the loop variable so each handler keeps its own index. Tabs 4 and 5 require
             // Allowed(). Tab 5 always reruns the similar search, while tab 4 hashes only when dups
@@ -452,7 +452,7 @@ class Gallery : Form
     /// </summary>
     void Filter()
     {
-        for (int i = 0; i < 6; i++) tabs[i].BackColor = i == mode ? Color.FromArgb(97, 75, 209) : nav;
+        for (int i = 0; i < tabs.Length; i++) tabs[i].BackColor = i == mode ? Color.FromArgb(97, 75, 209) : nav;
         var files = all.Where(p => mode == 0 || (mode == 1 && !p.video) || (mode == 2 && p.video) || (mode == 3 && p.screen) || (mode == 4 && p.hash != null) || (mode == 5 && p.group > 0));
         // Index 0 is the all-years entry; the other entries are compared as text with each file's
         // year.
